@@ -1,0 +1,63 @@
+namespace Rosub.Secrets;
+
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Predarea unui hash cu secrete dintr-un formular de configurare.
+///
+/// Un camp cu valoare scrisa inlocuieste secretul din <see cref="SecretStore"/>
+/// si se goleste in obiectul de configurare (sa nu mai ajunga in config.xml).
+/// Un camp gol nu sterge nimic; stergerea e doar o cerere explicita, trecuta
+/// in lista separata <c>ClearSecrets</c>.
+/// </summary>
+public static class SecretIntake
+{
+    /// <returns>
+    /// <c>(SchimbatMagazia, Populate)</c> — <c>SchimbatMagazia</c> doar daca s-a
+    /// schimbat ceva in magazie; <c>Populate</c> e lista numelor ce au deja
+    /// valoare, ca UI-ul sa afiseze un indiciu "exista deja" fara continut.
+    /// </returns>
+    public static (bool SchimbatMagazia, string Populate) Absorb<TConfig>(
+        TConfig config,
+        SecretStore store,
+        IEnumerable<SecretField<TConfig>> fields,
+        string? clear)
+    {
+        // Only the return flag tracks store changes; config edits such as blanking a null field do
+        // not count.
+        var schimbat = false;
+        var sterse = (clear ?? string.Empty)
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+        foreach (var field in fields)
+        {
+            // A whitespace-only value trims to empty and is treated like an empty field, so it
+            // never overwrites the stored secret.
+            var value = field.Read(config)?.Trim();
+            if (!string.IsNullOrEmpty(value))
+            {
+                store.Set(field.Name, value);
+                // The written value is blanked right after storing it, so the secret stays only in
+                // the store and not in the configuration object.
+                field.Write(config, string.Empty);
+                schimbat = true;
+            }
+            else if (Array.Exists(sterse, n => string.Equals(n, field.Name, StringComparison.Ordinal)))
+            {
+                store.Set(field.Name, null);
+                schimbat = true;
+            }
+
+            // Null fields become empty strings so every secret field reads as empty after this
+            // call.
+            if (field.Read(config) is null)
+            {
+                field.Write(config, string.Empty);
+            }
+        }
+
+        // Populate lists every name the store holds, not only those of the given fields.
+        return (schimbat, string.Join(",", store.Names()));
+    }
+}
