@@ -189,7 +189,7 @@ public sealed class RosubSubtitleProvider : ISubtitleProvider
         // Fallback order: first accepted entry, then first not rejected, then the top entry;
         // entries is non-empty so chosen[0] is expected to exist.
         var best = chosen.FirstOrDefault(c => c.Match.Accepted(MatchMode.Any))
-            ?? chosen.FirstOrDefault(c => c.Match.Level != MatchLevel.Reject) ?? chosen[0];
+            ?? chosen.FirstOrDefault(c => c.Match.Level != MatchLevel.Conflict) ?? chosen[0];
         _logger.LogInformation("Descarcare manuala #{0}, ales {1}: {2}", subtitleId, best.Entry.FileName, best.Match);
         var raw = best.Entry.Read();
 

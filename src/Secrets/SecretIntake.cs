@@ -14,15 +14,15 @@ using System.Collections.Generic;
 public static class SecretIntake
 {
     /// <returns>
-    /// <c>(SchimbatMagazia, Populate)</c> — <c>SchimbatMagazia</c> doar daca s-a
-    /// schimbat ceva in magazie; <c>Populate</c> e lista numelor ce au deja
+    /// <c>(Changed, Marker)</c> — <c>Changed</c> doar daca s-a
+    /// schimbat ceva in magazie; <c>Marker</c> e lista numelor ce au deja
     /// valoare, ca UI-ul sa afiseze un indiciu "exista deja" fara continut.
     /// </returns>
-    public static (bool SchimbatMagazia, string Populate) Absorb<TConfig>(
+    public static (bool Changed, string Marker) Absorb<TConfig>(
         TConfig config,
         SecretStore store,
         IEnumerable<SecretField<TConfig>> fields,
-        string? clear)
+        string? clear = null)
     {
         // Only the return flag tracks store changes; config edits such as blanking a null field do
         // not count.
@@ -57,7 +57,7 @@ public static class SecretIntake
             }
         }
 
-        // Populate lists every name the store holds, not only those of the given fields.
+        // Marker lists every name the store holds, not only those of the given fields.
         return (schimbat, string.Join(",", store.Names()));
     }
 }

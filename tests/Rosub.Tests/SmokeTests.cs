@@ -1,0 +1,2 @@
+namespace Rosub.Tests;
+public class SmokeTests { [Xunit.Fact] public void Builds() { } }
