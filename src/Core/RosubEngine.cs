@@ -396,7 +396,7 @@ namespace Rosub.Core
             {
                 return false;
             }
-            return Settings.IgnoredTranslators.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            return Settings.IgnoredTranslators.Split([',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Any(t => translator.Contains(t, StringComparison.OrdinalIgnoreCase));
         }
 
@@ -1241,7 +1241,7 @@ namespace Rosub.Core
             }
             try
             {
-                _openSubtitles.BaseUrl = "https://api.opensubtitles.com/api/v1";
+                _openSubtitles.BaseUrl = Environment.GetEnvironmentVariable("ROSUB_OPENSUBTITLES_URL") ?? OpenSubtitlesClient.DefaultBaseUrl;
                 var token = await _openSubtitles.LoginAsync(apiKey, username, password, cancellationToken).ConfigureAwait(false);
                 lock (State.Lock)
                 {

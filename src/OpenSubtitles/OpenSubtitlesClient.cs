@@ -28,7 +28,7 @@ namespace Rosub.OpenSubtitles
         private readonly HttpClient _http;
         private DateTimeOffset _lastRequest = DateTimeOffset.MinValue;
 
-        public string BaseUrl { get; set; } = DefaultBaseUrl;
+        public string BaseUrl { get; set; } = Environment.GetEnvironmentVariable("ROSUB_OPENSUBTITLES_URL") ?? DefaultBaseUrl;
 
         /// <summary>
         /// Dacă „base_url” întors la login e folosit ca bază nouă (doar după validarea din SafeBaseUrl).

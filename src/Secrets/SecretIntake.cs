@@ -9,7 +9,7 @@ using System.Collections.Generic;
 /// Un camp cu valoare scrisa inlocuieste secretul din <see cref="SecretStore"/>
 /// si se goleste in obiectul de configurare (sa nu mai ajunga in config.xml).
 /// Un camp gol nu sterge nimic; stergerea e doar o cerere explicita, trecuta
-/// in lista separata <c>ClearSecrets</c>.
+/// in lista separata <c>SecretsClear</c> (argumentul <c>clear</c>).
 /// </summary>
 public static class SecretIntake
 {

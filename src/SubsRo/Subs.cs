@@ -105,7 +105,7 @@ public sealed class SubsRoClient
     public const string DefaultBaseUrl = "https://api.subs.ro/v1.0";
 
     /// <summary>Base URL in use.</summary>
-    public static string BaseUrl { get; internal set; } = DefaultBaseUrl;
+    public static string BaseUrl { get; internal set; } = Environment.GetEnvironmentVariable("ROSUB_SUBSRO_URL") ?? DefaultBaseUrl;
 
     /// <summary>
     /// Numbers sent as strings are accepted, so "12" and 12 both read into integer fields.
