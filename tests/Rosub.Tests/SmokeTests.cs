@@ -1,2 +1,0 @@
-namespace Rosub.Tests;
-public class SmokeTests { [Xunit.Fact] public void Builds() { } }
