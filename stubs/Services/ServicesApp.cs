@@ -1,4 +1,5 @@
-// SKELETON - to be written
+// Stand-in for the remote services the plugin talks to (subs.ro, OpenSubtitles and the license server),
+// all served by one small ASP.NET Core app over a data folder (format: StubData.cs).
 namespace Rosub.Stubs.Services;
 
 public static class ServicesApp
@@ -9,6 +10,9 @@ public static class ServicesApp
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
+        var data = new StubData(dataFolder);
+        app.MapSubsRo(data);
+        app.MapOpenSubtitles(data);
         app.MapLicenseServer();
         return app;
     }
