@@ -88,7 +88,7 @@ public sealed class TestHost : IAsyncDisposable
             args.AddRange(["-map", "2:s", "-c:s", "srt", "-metadata:s:s:0", "language=eng"]);
         }
 
-        args.AddRange(["-c:v", "libx264", "-c:a", "aac", "-metadata:s:a:0", "language=" + audioLanguage, "-shortest", path]);
+        args.AddRange(["-c:v", "libx264", "-c:a", "pcm_u8", "-metadata:s:a:0", "language=" + audioLanguage, "-shortest", path]);
         Run("ffmpeg", args);
     }
 
