@@ -39,8 +39,6 @@ public sealed class Library
 
     public event EventHandler<ItemChangeEventArgs>? ItemUpdated;
 
-    public event EventHandler<ItemChangeEventArgs>? ItemRemoved;
-
     public IReadOnlyCollection<BaseItem> Items => _items.Values.Select(v => v.Item).ToList();
 
     /// <summary>Reads the file again: new items raise ItemAdded, changed ones ItemUpdated.</summary>
@@ -111,9 +109,6 @@ public sealed class Library
     // ILibraryManager
 
     public BaseItem? GetItemById(Guid id) => _items.TryGetValue(id, out var found) ? Prepared(found.Item) : null;
-
-    public T? GetItemById<T>(Guid id)
-        where T : BaseItem => GetItemById(id) as T;
 
     public BaseItem? FindByPath(string path, bool? isFolder) =>
         Items.Where(i => string.Equals(i.Path, path, StringComparison.Ordinal)).Select(Prepared).FirstOrDefault();

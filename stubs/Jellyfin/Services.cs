@@ -45,9 +45,6 @@ public sealed class StandIns
 
     public UsersStandIn Users { get; }
 
-    /// <summary>Activity log entries written by the plugin, newest last.</summary>
-    public List<ActivityLog> Activity { get; } = new();
-
     /// <summary>Items whose refresh the plugin asked for.</summary>
     public List<Guid> Refreshed { get; } = new();
 
@@ -77,7 +74,7 @@ public sealed class StandIns
         services.AddSingleton<IServerApplicationHost>(AppHost);
         services.AddSingleton(StandIn<IMediaEncoder>.Over(new EncoderStandIn()));
         services.AddSingleton(StandIn<IProviderManager>.Over(new ProvidersStandIn(Refreshed)));
-        services.AddSingleton(StandIn<IActivityManager>.Over(new ActivityStandIn(Activity)));
+        services.AddSingleton(StandIn<IActivityManager>.Over(new ActivityStandIn()));
         services.AddSingleton(StandIn<IPluginManager>.Over(new PluginsStandIn(Manifests)));
         services.AddSingleton(StandIn<IInstallationManager>.Over(new InstallerStandIn()));
         services.AddSingleton(StandIn<IUserManager>.Over(Users));
@@ -93,16 +90,12 @@ public sealed class ServerStandIn
 
     public string SystemId { get; } = "rosub-example-server";
 
-    public string FriendlyName => "Rosub example";
-
     public ServerConfiguration Configuration { get; }
 }
 
 public sealed class EncoderStandIn
 {
     public string EncoderPath => "/usr/bin/ffmpeg";
-
-    public string ProbePath => "/usr/bin/ffprobe";
 }
 
 public sealed class ProvidersStandIn(List<Guid> refreshed)
@@ -116,15 +109,10 @@ public sealed class ProvidersStandIn(List<Guid> refreshed)
     }
 }
 
-public sealed class ActivityStandIn(List<ActivityLog> entries)
+public sealed class ActivityStandIn
 {
     public Task CreateAsync(ActivityLog entry)
     {
-        lock (entries)
-        {
-            entries.Add(entry);
-        }
-
         Console.WriteLine($"[activity] {entry.Name}: {entry.Overview}");
         return Task.CompletedTask;
     }
