@@ -654,7 +654,10 @@ namespace Rosub.Core
                         detail += " | AI: " + ai.Detail;
                     }
                 }
-                return Finish(record, human.NoMatch ? "NoMatch" : "NotFound", detail, RetryAt(record, item));
+                // RetryAt adaugă nota lui la record.Detail, deci detaliul se pune acolo întâi
+                record.Detail = detail;
+                var next = RetryAt(record, item);
+                return Finish(record, human.NoMatch ? "NoMatch" : "NotFound", record.Detail, next);
             }
             catch (OperationCanceledException)
             {

@@ -69,6 +69,8 @@ public sealed class RosubState
     /// </summary>
     [JsonIgnore] public object Lock { get; } = new();
 
+    private readonly object _saveLock = new();
+
     public Dictionary<string, ItemRecord> Items { get; set; } = new();
     public List<JournalEntry> Journal { get; set; } = new();
     public Dictionary<string, ProducedSubtitle> Produced { get; set; } = new();
@@ -114,26 +116,30 @@ public sealed class RosubState
 
     /// <summary>
     /// Serializes under the lock but writes the file outside it, so slow disk I/O never blocks
-    /// other threads.
+    /// other threads; saves themselves run one at a time, so an older snapshot never overwrites a
+    /// newer one.
     /// </summary>
     public void Save(string path)
     {
-        string json;
-        lock (Lock)
+        lock (_saveLock)
         {
-            // Trims to exactly MaxJournal before saving; Log lets the journal grow to MaxJournal +
-            // 100 in between.
-            if (Journal.Count > MaxJournal)
-                Journal.RemoveRange(0, Journal.Count - MaxJournal);
-            json = JsonSerializer.Serialize(this, Json);
-        }
+            string json;
+            lock (Lock)
+            {
+                // Trims to exactly MaxJournal before saving; Log lets the journal grow to MaxJournal +
+                // 100 in between.
+                if (Journal.Count > MaxJournal)
+                    Journal.RemoveRange(0, Journal.Count - MaxJournal);
+                json = JsonSerializer.Serialize(this, Json);
+            }
 
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        // Writing to a sibling temp file and then moving it over the target means a crash
-        // mid-write leaves the previous state file intact.
-        var tmp = path + ".tmp";
-        System.IO.File.WriteAllText(tmp, json);
-        System.IO.File.Move(tmp, path, overwrite: true);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            // Writing to a sibling temp file and then moving it over the target means a crash
+            // mid-write leaves the previous state file intact.
+            var tmp = path + ".tmp";
+            System.IO.File.WriteAllText(tmp, json);
+            System.IO.File.Move(tmp, path, overwrite: true);
+        }
     }
 
     public void Log(string kind, string? itemId, string? name, string message)

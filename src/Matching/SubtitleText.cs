@@ -232,8 +232,9 @@ public static class SubtitleText
                 lrCues++;
                 // 1-3 cifre pentru fracțiunea de secundă (corpus Bazarr: HH:MM:SS.1 existent)
                 var ms = int.Parse(m.Groups[8].Value.PadRight(3, '0'));
-                // Groups 5-8 are the end timestamp of each start --> end pair.
-                var end = new TimeSpan(0, int.Parse(m.Groups[5].Value), int.Parse(m.Groups[6].Value),
+                // Groups 5-8 are the end timestamp of each start --> end pair; VTT may leave out
+                // the hours (group 5).
+                var end = new TimeSpan(0, m.Groups[5].Success ? int.Parse(m.Groups[5].Value) : 0, int.Parse(m.Groups[6].Value),
                     int.Parse(m.Groups[7].Value), ms);
                 if (lrLast is null || end > lrLast)
                 {
@@ -292,7 +293,7 @@ public static class SubtitleText
     private static readonly TimeSpan RegexTimeout = TimeSpan.FromMilliseconds(250);
 
     private static readonly Regex SrtTime = new(
-        @"(\d{1,2}):(\d\d):(\d\d)[,.](\d{1,3})[ \t]*-->[ \t]*(\d{1,2}):(\d\d):(\d\d)[,.](\d{1,3})",
+        @"(?:(\d{1,2}):)?(\d\d):(\d\d)[,.](\d{1,3})[ \t]*-->[ \t]*(?:(\d{1,2}):)?(\d\d):(\d\d)[,.](\d{1,3})",
         RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
 
     // Dialogue: Layer,Start,End,... → grupurile 1-4 = Start (h,m,s,cs); End e 5-8.

@@ -39,13 +39,13 @@ public static class JellyfinUserCompat
     {
         if (string.IsNullOrEmpty(policy.AuthenticationProviderId) || string.IsNullOrEmpty(policy.PasswordResetProviderId))
         {
-            // Missing providers are filled from the user's current policy; if the user is not
-            // found they stay null.
+            // Missing (null or empty) providers are filled from the user's current policy; if the
+            // user is not found they are set to null.
             var current = users.GetUserById(userId) is { } user ? users.GetUserPolicy(user) : null;
-            // ??= fills only null values; an empty string counts as missing for the check but is
-            // not replaced.
-            policy.AuthenticationProviderId ??= current?.AuthenticationProviderId;
-            policy.PasswordResetProviderId ??= current?.PasswordResetProviderId;
+            policy.AuthenticationProviderId = string.IsNullOrEmpty(policy.AuthenticationProviderId)
+                ? current?.AuthenticationProviderId : policy.AuthenticationProviderId;
+            policy.PasswordResetProviderId = string.IsNullOrEmpty(policy.PasswordResetProviderId)
+                ? current?.PasswordResetProviderId : policy.PasswordResetProviderId;
         }
 
         // Blocks on the async update; callers on a context that needs this thread could deadlock.
@@ -60,11 +60,13 @@ public static class JellyfinUserCompat
     {
         var created = await users.CreateUserAsync(name).ConfigureAwait(false);
 
-        // The new user's policy supplies default providers, so a caller policy with null providers
-        // still gets valid ones.
+        // The new user's policy supplies default providers, so a caller policy with null or empty
+        // providers still gets valid ones.
         var defaults = users.GetUserPolicy(created);
-        policy.AuthenticationProviderId ??= defaults.AuthenticationProviderId;
-        policy.PasswordResetProviderId ??= defaults.PasswordResetProviderId;
+        policy.AuthenticationProviderId = string.IsNullOrEmpty(policy.AuthenticationProviderId)
+            ? defaults.AuthenticationProviderId : policy.AuthenticationProviderId;
+        policy.PasswordResetProviderId = string.IsNullOrEmpty(policy.PasswordResetProviderId)
+            ? defaults.PasswordResetProviderId : policy.PasswordResetProviderId;
         await users.UpdatePolicyAsync(created.Id, policy).ConfigureAwait(false);
 
         // The user is reread after the policy update so the returned object reflects it; the

@@ -23,7 +23,7 @@ public sealed class Cue
 public static class SubtitleCues
 {
     private static readonly Regex TimeLine = new(
-        @"^\s*(\d+):(\d\d):(\d\d)[,.](\d{1,3})\s*-->\s*(\d+):(\d\d):(\d\d)[,.](\d{1,3})(.*)$",
+        @"^\s*(?:(\d+):)?(\d\d):(\d\d)[,.](\d{1,3})\s*-->\s*(?:(\d+):)?(\d\d):(\d\d)[,.](\d{1,3})(.*)$",
         RegexOptions.Compiled);
 
     private static readonly Regex AssDialogue = new(
@@ -98,7 +98,9 @@ public static class SubtitleCues
         var ms = fractionScale == 1
             ? int.Parse(fraction.PadRight(3, '0'))
             : int.Parse(fraction) * fractionScale;
-        return (int.Parse(m.Groups[group].Value) * 3600) + (int.Parse(m.Groups[group + 1].Value) * 60)
+        // VTT may leave out the hours ("01:02.500"); a missing hour group counts as zero.
+        var hours = m.Groups[group].Success ? int.Parse(m.Groups[group].Value) : 0;
+        return (hours * 3600) + (int.Parse(m.Groups[group + 1].Value) * 60)
                + int.Parse(m.Groups[group + 2].Value) + (ms / 1000.0);
     }
 

@@ -82,12 +82,16 @@ public class EngineTests
         Assert.Contains("Doi 1", File.ReadAllText(record.SubtitleFile!));
     }
 
-    [Fact]
-    public async Task SyncCheckFindsAndCorrectsAnOffsetAgainstTheEmbeddedTrack()
+    [Theory]
+    [InlineData(105, "srt", "00:00:10,000 --> 00:00:11,500")]
+    [InlineData(106, "vtt", "00:00:10.000 --> 00:00:11.500")]
+    public async Task SyncCheckFindsAndCorrectsAnOffsetAgainstTheEmbeddedTrack(int id, string format, string corrected)
     {
         const string video = "Sync.Movie.2020.1080p.BluRay.x264-GRP";
+        // the VTT form leaves out the hours, as that format allows: "00:12.000 --> 00:13.500"
+        var text = format == "srt" ? TestHost.Srt(30, 12, 5) : "WEBVTT\n\n" + System.Text.RegularExpressions.Regex.Replace(TestHost.Srt(30, 12, 5), @"00:(\d\d:\d\d),", "$1.");
         SubsRo([new { key = "sync-key", quota = 20 }],
-            Archive(105, "tt0000001", "sync.zip", (video + ".srt", Utf8(TestHost.Srt(30, 12, 5)))));
+            Archive(id, "tt0000001", $"sync-{format}.zip", ($"{video}.{format}", Utf8(text))));
         var movie = Guid.NewGuid();
         await using var host = await TestHost.StartAsync([TestHost.Movie(movie, video + ".mkv")], prepare: f =>
         {
@@ -100,7 +104,7 @@ public class EngineTests
 
         Assert.Equal("Downloaded", record.Status);
         Assert.Contains("-2.00 s", record.Detail);
-        Assert.Contains("00:00:10,000 --> 00:00:11,500", File.ReadAllText(record.SubtitleFile!));
+        Assert.Contains(corrected, File.ReadAllText(record.SubtitleFile!));
     }
 
     [Fact]

@@ -150,14 +150,16 @@ public class HostTests
         Assert.False(File.Exists(Path.Combine(host.Folder, "Movie.A.2020.ro.srt")));
     }
 
-    [Fact]
-    public void UpdateUserPolicyFillsMissingProvidersFromTheCurrentPolicy()
+    [Theory]
+    [InlineData(null)]
+    [InlineData("")]
+    public void UpdateUserPolicyFillsMissingProvidersFromTheCurrentPolicy(string? missing)
     {
         var users = new Rosub.Stubs.Jellyfin.UsersStandIn();
         var user = users.Add("ana", new UserPolicy { AuthenticationProviderId = "auth-a", PasswordResetProviderId = "reset-b" });
         var manager = Rosub.Stubs.Jellyfin.StandIn<MediaBrowser.Controller.Library.IUserManager>.Over(users);
 
-        manager.UpdateUserPolicy(user.Id, new UserPolicy { IsAdministrator = true, AuthenticationProviderId = null!, PasswordResetProviderId = null! });
+        manager.UpdateUserPolicy(user.Id, new UserPolicy { IsAdministrator = true, AuthenticationProviderId = missing!, PasswordResetProviderId = missing! });
 
         var saved = manager.GetUserPolicy(user);
         Assert.True(saved.IsAdministrator);
