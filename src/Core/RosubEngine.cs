@@ -123,7 +123,8 @@ namespace Rosub.Core
             {
                 if (!State.TryConsumeOpenSubtitles(Math.Min(Settings.OpenSubtitlesDailyBudget, _osBudgetForCurrent), out var message))
                 {
-                    throw new QuotaExceededException(message);
+                    // refuzul bugetului local nu spune nimic despre cota serverului
+                    throw new QuotaExceededException(message) { Source = "budget" };
                 }
                 _logger.LogDebug("OpenSubtitles {0}", what);
             };
@@ -1183,8 +1184,11 @@ namespace Rosub.Core
                 {
                     lock (State.Lock)
                     {
-                        State.OsRemaining = 0;
-                        State.OsResetAt ??= DateTimeOffset.Now.AddHours(12);
+                        if (ex.Source != "budget")
+                        {
+                            State.OsRemaining = 0;
+                            State.OsResetAt ??= DateTimeOffset.Now.AddHours(12);
+                        }
                     }
                     return new SourceOutcome("NotFound", ex.Message);
                 }

@@ -129,6 +129,17 @@ public class EngineTests
         Assert.Contains("Hello 1", File.ReadAllText(Path.Combine(host.Folder, Release + ".en.srt")));
         Assert.NotNull(engine.State.OsToken);
         Assert.Equal(4, engine.State.OsRemaining);
+
+        // once the daily budget is spent, the slot kept for forced requests is still free
+        File.Delete(Path.Combine(host.Folder, Release + ".en.srt"));
+        Configure(c => c.OpenSubtitlesDailyBudget = 3);
+        lock (engine.State.Lock)
+        {
+            engine.State.OsDownloadsToday = 2;
+        }
+
+        Assert.Equal("NotFound", (await engine.ProcessAsync(host.StandIns.Library.GetItemById(movie)!, false, CancellationToken.None)).Status);
+        Assert.Equal("Downloaded", (await engine.ProcessAsync(host.StandIns.Library.GetItemById(movie)!, true, CancellationToken.None)).Status);
     }
 
     [Fact]
