@@ -23,14 +23,14 @@ internal static class SharpCompressSupport
 
         using (archive)
         {
-            // tăiem la 501: peste limită, bugetul respinge arhiva
-            var raw = archive.Entries.Take(501).ToList();
+            // tăiem la MaxEntries + 1: peste limită, bugetul respinge arhiva
+            var raw = archive.Entries.Take(SubtitleArchive.MaxEntries + 1).ToList();
             var budget = new SubtitleArchive.Budget();
             budget.CountEntries(raw.Count);
 
             // Solid archives must be decompressed sequentially, so total declared size is capped
             // at 50 MiB; negative unknown sizes count as 0.
-            if (archive.IsSolid && raw.Sum(e => Math.Max(0, e.Size)) > 50L * 1024 * 1024)
+            if (archive.IsSolid && raw.Sum(e => Math.Max(0, e.Size)) > SubtitleArchive.MaxSolidDeclaredBytes)
                 throw new InvalidDataException(Localization.L.T("Arhivă solidă prea mare.", "Solid archive too large."));
 
             var entries = new List<ArchiveEntry>();
@@ -38,7 +38,7 @@ internal static class SharpCompressSupport
             {
                 // Skips folders, empty entries, non-subtitle names and entries over 5 MiB by
                 // declared size before opening any stream.
-                if (e.IsDirectory || e.Key == null || e.Size == 0 || e.Size > 5L * 1024 * 1024 || !SubtitleArchive.IsSubtitleName(e.Key))
+                if (e.IsDirectory || e.Key == null || e.Size == 0 || e.Size > SubtitleArchive.MaxEntryBytes || !SubtitleArchive.IsSubtitleName(e.Key))
                     continue;
 
                 using var source = e.OpenEntryStream();

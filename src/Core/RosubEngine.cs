@@ -813,7 +813,7 @@ namespace Rosub.Core
             out string encoding, out string note)
         {
             note = string.Empty;
-            if (bytes.Length > 5 * 1024 * 1024)
+            if (bytes.Length > SubtitleArchive.MaxEntryBytes)
             {
                 rejected.Add(L.T($"{label}: fișier prea mare ({bytes.Length / 1024 / 1024} MB)", $"{label}: file too large ({bytes.Length / 1024 / 1024} MB)"));
                 encoding = string.Empty;
@@ -908,7 +908,7 @@ namespace Rosub.Core
                 }
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 var reference = TimingReferenceExtractor.Extract(ffprobe, item.Path, stream,
-                    1500, TimeSpan.FromSeconds(180));
+                    TimingReferenceExtractor.DefaultSeconds, TimeSpan.FromSeconds(180));
                 if (reference is not null)
                 {
                     TimingReferenceExtractor.SaveCache(cache, reference);

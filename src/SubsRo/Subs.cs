@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Rosub.Archive;
 using Rosub.Localization;
 
 namespace Rosub.SubsRo;
@@ -170,7 +171,7 @@ public sealed class SubsRoClient
         using var response = await _http.SendAsync(
             request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
-        var body = await ReadCappedAsync(response.Content, 10L * 1024 * 1024, cancellationToken).ConfigureAwait(false);
+        var body = await ReadCappedAsync(response.Content, SubtitleArchive.MaxDownloadBytes, cancellationToken).ConfigureAwait(false);
         // Null from the capped reader means the archive exceeded 10 MB, either by its stated
         // length or while reading.
         if (body is null)
