@@ -362,8 +362,8 @@ namespace Rosub.Core
         {
             var audio = (item.GetMediaStreams() ?? new List<MediaStream>())
                 .Where(s => s.Type == MediaStreamType.Audio).ToList();
-            var men = audio.FirstOrDefault(a => a.IsDefault) ?? audio.FirstOrDefault();
-            return Langs.ToTwo(men?.Language);
+            var track = audio.FirstOrDefault(a => a.IsDefault) ?? audio.FirstOrDefault();
+            return Langs.ToTwo(track?.Language);
         }
 
         /// <summary>Limbile țintă pentru un element, după setările (inclusiv „orig” = limba audio originală).
@@ -1935,8 +1935,8 @@ namespace Rosub.Core
                         }
                     }
                 }
-                var first2 = priorityDone > 0 ? L.T($"{priorityDone} elemente noi în așteptare procesate; ", $"{priorityDone} new waiting items processed; ") : string.Empty;
-                var summary = first2 + L.T($"{items.Length} fără subtitrare, {checkedCount} verificate, {downloaded} descărcate, {skipped} programate pentru mai târziu",
+                var priorityPart = priorityDone > 0 ? L.T($"{priorityDone} elemente noi în așteptare procesate; ", $"{priorityDone} new waiting items processed; ") : string.Empty;
+                var summary = priorityPart + L.T($"{items.Length} fără subtitrare, {checkedCount} verificate, {downloaded} descărcate, {skipped} programate pentru mai târziu",
                                         $"{items.Length} without subtitles, {checkedCount} checked, {downloaded} downloaded, {skipped} scheduled for later")
                               + (rematched > 0 ? L.T($", {rematched} fișiere video înlocuite reverificate", $", {rematched} replaced video files rechecked") : string.Empty)
                               + (rechecked > 0 ? L.T($", {rechecked} reverificate (AI/upgrade), {replaced} înlocuite", $", {rechecked} rechecked (AI/upgrade), {replaced} replaced") : string.Empty)

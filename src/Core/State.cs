@@ -105,8 +105,8 @@ public sealed class RosubState
         {
             if (System.IO.File.Exists(path))
             {
-                var st = JsonSerializer.Deserialize<RosubState>(System.IO.File.ReadAllText(path), Json);
-                if (st != null) return st;
+                var state = JsonSerializer.Deserialize<RosubState>(System.IO.File.ReadAllText(path), Json);
+                if (state != null) return state;
             }
         }
         catch { /* stare coruptă: pornim curat */ }

@@ -217,8 +217,8 @@ public static class SubtitleText
 
         // SRT și orice altceva cu timpi: ultimul sfârșit de replică.
         // RO-01: căutăm separatorul pe linii scurte, nu -->, \s*, --> pe fișier întreg.
-        int lrCues = 0;
-        TimeSpan? lrLast = null;
+        int srtCues = 0;
+        TimeSpan? srtLast = null;
         foreach (var candidate in ShortLines(text))
         {
             // A cheap substring test runs before the regex, so most lines never reach SrtTime.
@@ -229,20 +229,20 @@ public static class SubtitleText
 
             foreach (Match m in SrtTime.Matches(candidate))
             {
-                lrCues++;
+                srtCues++;
                 // 1-3 cifre pentru fracțiunea de secundă (corpus Bazarr: HH:MM:SS.1 existent)
                 var ms = int.Parse(m.Groups[8].Value.PadRight(3, '0'));
                 // Groups 5-8 are the end timestamp of each start --> end pair; VTT may leave out
                 // the hours (group 5).
                 var end = new TimeSpan(0, m.Groups[5].Success ? int.Parse(m.Groups[5].Value) : 0, int.Parse(m.Groups[6].Value),
                     int.Parse(m.Groups[7].Value), ms);
-                if (lrLast is null || end > lrLast)
+                if (srtLast is null || end > srtLast)
                 {
-                    lrLast = end;
+                    srtLast = end;
                 }
             }
         }
-        return new SubtitleTiming { Cues = lrCues, LastCueEnd = lrLast };
+        return new SubtitleTiming { Cues = srtCues, LastCueEnd = srtLast };
     }
 
     /// <summary>Mesajul de verificare a duratei (null = fără problemă sau nu se poate verifica).</summary>

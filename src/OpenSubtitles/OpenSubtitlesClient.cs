@@ -49,13 +49,13 @@ namespace Rosub.OpenSubtitles
         {
             if (string.IsNullOrWhiteSpace(baseUrl)) return null;
 
-            string in_ = baseUrl.Trim();
-            if (!in_.Contains("://", StringComparison.Ordinal)) in_ = "https://" + in_;
+            string input = baseUrl.Trim();
+            if (!input.Contains("://", StringComparison.Ordinal)) input = "https://" + input;
 
-            if (!Uri.TryCreate(in_, UriKind.Absolute, out Uri u)
-                || u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort
-                || !string.IsNullOrEmpty(u.UserInfo) || u.AbsolutePath.Trim('/').Length > 0 || !string.IsNullOrEmpty(u.Query)) return null;
-            string host = u.Host.ToLowerInvariant();
+            if (!Uri.TryCreate(input, UriKind.Absolute, out Uri uri)
+                || uri.Scheme != Uri.UriSchemeHttps || !uri.IsDefaultPort
+                || !string.IsNullOrEmpty(uri.UserInfo) || uri.AbsolutePath.Trim('/').Length > 0 || !string.IsNullOrEmpty(uri.Query)) return null;
+            string host = uri.Host.ToLowerInvariant();
             // The leading dot in the suffix keeps hosts like "evilopensubtitles.com" out. Only the
             // bare domain and its subdomains pass.
             if (host != "opensubtitles.com" && !host.EndsWith(".opensubtitles.com", StringComparison.Ordinal)) return null;
@@ -133,8 +133,8 @@ namespace Rosub.OpenSubtitles
             // The login's `base_url` replaces `BaseUrl` only when trusted and validated. An
             // invalid or missing value leaves the current base unchanged. The change applies to
             // every later call on this instance.
-            if (TrustLoginBaseUrl && SafeBaseUrl(result.BaseUrl) is string urlDeBaza)
-                BaseUrl = urlDeBaza;
+            if (TrustLoginBaseUrl && SafeBaseUrl(result.BaseUrl) is string safeBaseUrl)
+                BaseUrl = safeBaseUrl;
             return result.Token;
         }
 

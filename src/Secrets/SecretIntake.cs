@@ -26,8 +26,8 @@ public static class SecretIntake
     {
         // Only the return flag tracks store changes; config edits such as blanking a null field do
         // not count.
-        var schimbat = false;
-        var sterse = (clear ?? string.Empty)
+        var changed = false;
+        var cleared = (clear ?? string.Empty)
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         foreach (var field in fields)
@@ -41,12 +41,12 @@ public static class SecretIntake
                 // The written value is blanked right after storing it, so the secret stays only in
                 // the store and not in the configuration object.
                 field.Write(config, string.Empty);
-                schimbat = true;
+                changed = true;
             }
-            else if (Array.Exists(sterse, n => string.Equals(n, field.Name, StringComparison.Ordinal)))
+            else if (Array.Exists(cleared, n => string.Equals(n, field.Name, StringComparison.Ordinal)))
             {
                 store.Set(field.Name, null);
-                schimbat = true;
+                changed = true;
             }
 
             // Null fields become empty strings so every secret field reads as empty after this
@@ -58,6 +58,6 @@ public static class SecretIntake
         }
 
         // Marker lists every name the store holds, not only those of the given fields.
-        return (schimbat, string.Join(",", store.Names()));
+        return (changed, string.Join(",", store.Names()));
     }
 }
