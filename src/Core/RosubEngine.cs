@@ -1377,7 +1377,7 @@ namespace Rosub.Core
         /// <summary>Serialul unui episod, căutat printre părinți când proprietatea Series lipsește.</summary>
         private static Series? FindSeries(Episode episode)
         {
-            MediaBrowser.Controller.Entities.BaseItem? parent = episode.GetParent();
+            BaseItem? parent = episode.GetParent();
             while (parent is not null && parent is not Series)
             {
                 parent = parent.GetParent();
@@ -1507,10 +1507,10 @@ namespace Rosub.Core
 
         /// <summary>Clasarea fișierelor dintr-o arhivă după potrivirea cu fișierul video, apoi srt întâi,
         /// apoi după mărime.</summary>
-        public static System.Collections.Generic.List<ChosenSubtitle> RankEntries(ReleaseInfo video, SubsRoItem item,
-            System.Collections.Generic.List<ArchiveEntry> entries, (int? season, int? episode)? embyEpisode)
+        public static List<ChosenSubtitle> RankEntries(ReleaseInfo video, SubsRoItem item,
+            List<ArchiveEntry> entries, (int? season, int? episode)? embyEpisode)
         {
-            var ranked = new System.Collections.Generic.List<ChosenSubtitle>();
+            var ranked = new List<ChosenSubtitle>();
             foreach (var entry in entries)
             {
                 var candidate = ReleaseInfo.Parse(entry.FileName);
@@ -1544,8 +1544,7 @@ namespace Rosub.Core
             {
                 throw new InvalidOperationException(L.T("nume de subtitrare nevalid", "invalid subtitle name"));
             }
-            var variant = suffix;
-            var path = Path.Combine(folder!, $"{baseName}.{code}{variant}.{extension}");
+            var path = Path.Combine(folder!, $"{baseName}.{code}{suffix}.{extension}");
             if (!SafePaths.IsDirectlyIn(folder!, path))
             {
                 throw new InvalidOperationException(L.T("subtitrarea ar ieși din dosarul video", "the subtitle would leave the video folder"));
@@ -1629,11 +1628,11 @@ namespace Rosub.Core
             try
             {
                 _providers.QueueRefresh(item.Id,
-                    new MediaBrowser.Controller.Providers.MetadataRefreshOptions(new MediaBrowser.Controller.Providers.DirectoryService(_fileSystem))
+                    new MetadataRefreshOptions(new DirectoryService(_fileSystem))
                     {
-                        MetadataRefreshMode = MediaBrowser.Controller.Providers.MetadataRefreshMode.ValidationOnly,
+                        MetadataRefreshMode = MetadataRefreshMode.ValidationOnly,
                         ReplaceAllMetadata = false
-                    }, MediaBrowser.Controller.Providers.RefreshPriority.High);
+                    }, RefreshPriority.High);
             }
             catch (Exception ex)
             {
@@ -1650,8 +1649,7 @@ namespace Rosub.Core
             {
                 return "unknown";
             }
-            var target = TargetLanguages(item).Contains(Langs.ToTwo(language) ?? language);
-            if (!target)
+            if (!TargetLanguages(item).Contains(Langs.ToTwo(language) ?? language))
             {
                 return "disabled";
             }
@@ -1738,8 +1736,7 @@ namespace Rosub.Core
                     }
                 }
             }
-            var pending = found.OrderByDescending(i => i.DateCreated).ToArray();
-            return pending;
+            return found.OrderByDescending(i => i.DateCreated).ToArray();
         }
 
         /// <summary>Elementele din bibliotecile alese care nu au subtitrare în limba cerută, cele mai noi întâi.</summary>
@@ -1752,7 +1749,7 @@ namespace Rosub.Core
             foreach (var code in Langs.Codes(language))
             {
                 // filmele și episoadele fără subtitrare cu acest cod, cele mai noi întâi
-                var query = new MediaBrowser.Controller.Entities.InternalItemsQuery
+                var query = new InternalItemsQuery
                 {
                     IncludeItemTypes = new[] { Jellyfin.Data.Enums.BaseItemKind.Movie, Jellyfin.Data.Enums.BaseItemKind.Episode },
                     Recursive = true,

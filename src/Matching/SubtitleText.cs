@@ -15,7 +15,7 @@ public static class SubtitleText
     static SubtitleText()
     {
         // Windows-1250 (codepage-ul scenei românești) nu e built-in pe .NET Core.
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }
 
     /// <summary>
@@ -27,19 +27,19 @@ public static class SubtitleText
         if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
         {
             encodingName = "utf-8 (BOM)";
-            return System.Text.Encoding.UTF8.GetString(data, 3, data.Length - 3);
+            return Encoding.UTF8.GetString(data, 3, data.Length - 3);
         }
 
         if (data.Length >= 2 && data[0] == 0xFF && data[1] == 0xFE)
         {
             encodingName = "utf-16le";
-            return System.Text.Encoding.Unicode.GetString(data, 2, data.Length - 2);
+            return Encoding.Unicode.GetString(data, 2, data.Length - 2);
         }
 
         if (data.Length >= 2 && data[0] == 0xFE && data[1] == 0xFF)
         {
             encodingName = "utf-16be";
-            return System.Text.Encoding.BigEndianUnicode.GetString(data, 2, data.Length - 2);
+            return Encoding.BigEndianUnicode.GetString(data, 2, data.Length - 2);
         }
 
         try
@@ -57,7 +57,7 @@ public static class SubtitleText
             encodingName = "windows-1250";
             // Relies on the provider registered in the static constructor; without it
             // GetEncoding(1250) is not available on .NET Core.
-            return System.Text.Encoding.GetEncoding(1250).GetString(data);
+            return Encoding.GetEncoding(1250).GetString(data);
         }
     }
 
@@ -70,7 +70,7 @@ public static class SubtitleText
     /// </summary>
     public static byte[] EncodeUtf8(string text)
     {
-        var body = System.Text.Encoding.UTF8.GetBytes(text);
+        var body = Encoding.UTF8.GetBytes(text);
         var output = new byte[body.Length + 3];
         output[0] = 0xEF;
         output[1] = 0xBB;

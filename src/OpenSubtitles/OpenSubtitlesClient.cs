@@ -141,11 +141,10 @@ namespace Rosub.OpenSubtitles
         public async Task<OsDownload> DownloadAsync(string apiKey, string token, int fileId, CancellationToken cancellationToken)
         {
             // The hook runs before any request, so it also fires for downloads that then fail.
-            BeforeDownload?.Invoke("download " + fileId.ToString());
+            BeforeDownload?.Invoke("download " + fileId);
             string body = JsonSerializer.Serialize(new { file_id = fileId });
             using HttpResponseMessage response = await SendAsync(HttpMethod.Post, BaseUrl + "/download", apiKey, token, body, cancellationToken).ConfigureAwait(false);
-            string bodyText = await ReadBodyAsync(response, cancellationToken).ConfigureAwait(false);
-            DownloadResponse result = Deserialize<DownloadResponse>(bodyText);
+            DownloadResponse result = Deserialize<DownloadResponse>(await ReadBodyAsync(response, cancellationToken).ConfigureAwait(false));
             if (string.IsNullOrEmpty(result.Link))
                 throw new SubsRoApiException(L.T("OpenSubtitles: fără link de descărcare", "OpenSubtitles: no download link") + (result.Message != null ? " (" + result.Message + ")" : string.Empty));
 

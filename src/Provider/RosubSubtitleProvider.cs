@@ -179,7 +179,7 @@ public sealed class RosubSubtitleProvider : ISubtitleProvider
 
         var item = FindItem(mediaPath);
         var video = ReleaseInfo.Parse(mediaPath);
-        var targetEpisode = item as MediaBrowser.Controller.Entities.TV.Episode is { } episodeItem
+        var targetEpisode = item is MediaBrowser.Controller.Entities.TV.Episode episodeItem
             ? (episodeItem.ParentIndexNumber, episodeItem.IndexNumber)
             : ((int?, int?)?)null;
 

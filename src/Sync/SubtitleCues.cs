@@ -160,7 +160,6 @@ public static class SubtitleCues
         // Rounding to whole milliseconds happens before splitting, so 1.9996 s becomes
         // 00:00:02,000 rather than 01,1000; hours are not wrapped at 24.
         var t = TimeSpan.FromMilliseconds(Math.Round(seconds * 1000));
-        var ms = t.Milliseconds;
-        return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}" + (vtt ? "." : ",") + ms.ToString("000", CultureInfo.InvariantCulture);
+        return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}" + (vtt ? "." : ",") + t.Milliseconds.ToString("000", CultureInfo.InvariantCulture);
     }
 }
