@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Rosub.Licensing;
 
 /// <summary>
-/// LIC-04: endpoint-urile de licență ale plugin-ului, accesibile doar administratorilor.
+/// Endpoint-urile de licență ale plugin-ului, accesibile doar administratorilor.
 /// </summary>
 [ApiController]
 [Route("Rosub")]
@@ -208,7 +208,7 @@ public sealed class LicenseStatusDto
     /// <summary>A claim token is pending.</summary>
     public bool ClaimPending { get; set; }
     public string? LatestVersion { get; set; }
-    /// <summary>IGN-03: latest version is strictly above the installed plugin version.</summary>
+    /// <summary>The latest version is strictly above the installed plugin version.</summary>
     public bool UpdateAvailable { get; set; }
 
     /// <summary>Whether the latest version may be downloaded.</summary>
@@ -219,11 +219,11 @@ public sealed class LicenseStatusDto
     public bool RollbackAllowed { get; set; }
     public string? LatestReason { get; set; }
     public string? ActionError { get; set; }
-    /// <summary>IGN-04: null while the plugin instance is not ready yet.</summary>
+    /// <summary>Null while the plugin instance is not ready yet.</summary>
     public bool? AutoUpdate { get; set; }
     public string? UpgradeUrl { get; set; }
     public string? LastAction { get; set; }
-    /// <summary>LOG-02 opt-in state.</summary>
+    /// <summary>Whether logs are sent automatically (opt-in).</summary>
     public bool AutoSendLogs { get; set; }
     public DateTimeOffset? LastLogUploadAt { get; set; }
 }

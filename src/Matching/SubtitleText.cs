@@ -82,7 +82,7 @@ public static class SubtitleText
     /// <summary>Timpul ultimei replici reprezentată de fișier (MicroDVD convertit în timp cu fps-ul dat).</summary>
     public static SubtitleTiming ReadTiming(string text, string format, double? videoFps)
     {
-        // RO-01: textul vine din fișiere nesigure. Cap tare de lungime + timeout pe
+        // Textul vine din fișiere nesigure. Cap tare de lungime + timeout pe
         // regex ca să nu poată bloca verificarea duratei.
         if (text.Length > MaxTextLength)
         {
@@ -103,7 +103,7 @@ public static class SubtitleText
         }
     }
 
-    /// <summary>RO-01: numărăm timpii pe linii scurte, fără regex peste un fișier întreg.</summary>
+    /// <summary>Numărăm timpii pe linii scurte, fără regex peste un fișier întreg.</summary>
     private static IEnumerable<string> ShortLines(string text)
     {
         // The `<=` bound lets a final line without a trailing newline be yielded. Empty lines and
@@ -216,7 +216,7 @@ public static class SubtitleText
         }
 
         // SRT și orice altceva cu timpi: ultimul sfârșit de replică.
-        // RO-01: căutăm separatorul pe linii scurte, nu -->, \s*, --> pe fișier întreg.
+        // Căutăm separatorul pe linii scurte, nu -->, \s*, --> pe fișier întreg.
         int srtCues = 0;
         TimeSpan? srtLast = null;
         foreach (var candidate in ShortLines(text))
